@@ -46,11 +46,12 @@ public sealed class MainForm : Form, IDownloadTicketSink
     /// the user confirms exit while downloads are active.
     /// </summary>
     readonly CancellationTokenSource _shutdown = new();
-    /// <summary>
-    /// While this is set, neither StartNextQueuedDownloadAsync nor PumpDownloadQueue takes tickets
-    /// from the queue.
-    /// </summary>
     Func<string, Task>? _pair;
+    /// <summary>
+    /// While a pairing runs, neither StartNextQueuedDownloadAsync nor PumpDownloadQueue takes
+    /// tickets from the queue.
+    /// </summary>
+    bool _pairing;
     /// <summary>
     /// The foreground ticket. It is kept after its run ends, so the retry button reruns
     /// StartDownloadAsync with the same ticket.
@@ -274,7 +275,7 @@ public sealed class MainForm : Form, IDownloadTicketSink
     }
 
     /// <summary>
-    /// Once bound, this callback also blocks queued tickets from starting (see PumpDownloadQueue).
+    /// While this callback runs, queued tickets wait (see PumpDownloadQueue).
     /// </summary>
     public void BindPairing(Func<string, Task> pair)
     {
@@ -326,7 +327,9 @@ public sealed class MainForm : Form, IDownloadTicketSink
                 // showing the window.
                 if (_pair is not null && !string.IsNullOrWhiteSpace(request.Ticket))
                 {
-                    await _pair(request.Ticket);
+                    _pairing = true;
+                    try { await _pair(request.Ticket); }
+                    finally { _pairing = false; PumpDownloadQueue(); }
                 }
                 return;
             }
@@ -782,12 +785,12 @@ public sealed class MainForm : Form, IDownloadTicketSink
     }
 
     /// <summary>
-    /// Starts only when no foreground run is active and no pairing callback is bound. The dequeued
+    /// Starts only when no foreground run is active and no pairing is running. The dequeued
     /// ticket becomes _ticket for StartDownloadAsync.
     /// </summary>
     async Task StartNextQueuedDownloadAsync()
     {
-        if (_running || _pair is not null || !_queue.TryDequeue(out var ticket) || string.IsNullOrWhiteSpace(ticket))
+        if (_running || _pairing || !_queue.TryDequeue(out var ticket) || string.IsNullOrWhiteSpace(ticket))
         {
             return;
         }
@@ -807,11 +810,11 @@ public sealed class MainForm : Form, IDownloadTicketSink
             return;
         }
         // Pairing uses the same HTTP endpoint, but it must never consume image tickets.
-        if (!_running && _pair is null && _queue.PendingCount > 0)
+        if (!_running && !_pairing && _queue.PendingCount > 0)
         {
             _ = StartNextQueuedDownloadAsync();
         }
-        while (_running && _pair is null && _backgroundDownloads.Count < MaxConcurrentTasks - 1 &&
+        while (_running && !_pairing && _backgroundDownloads.Count < MaxConcurrentTasks - 1 &&
                _queue.TryDequeue(out var ticket) && !string.IsNullOrWhiteSpace(ticket))
         {
             // The folder is read for each ticket. Without one, the ticket is completed with no

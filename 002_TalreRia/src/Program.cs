@@ -19,7 +19,7 @@ namespace TalreRia;
 
 internal static class Program
 {
-    private const string ProductionOrigin = "https://site.example";
+    private static readonly string ProductionOrigin = Environment.GetEnvironmentVariable("TALRERIA_ORIGIN") ?? "https://site.example";
     private const string AppVersion = "1.1.6";
     /// <summary>
     /// Holds the single classification window allowed at a time; OpenClassification checks it and

@@ -48,7 +48,7 @@ public static class ClassificationTerminalSync
             Processed = progress.Processed,
             Transferred = progress.Transferred,
             Failed = progress.Failed,
-            PerStyleCounts = new Dictionary<string, int>(progress.PerStyleCounts, StringComparer.OrdinalIgnoreCase),
+            PerStyleCounts = new Dictionary<string, int>(progress.PerStyleCounts.ToDictionary(pair => pair.Key, pair => pair.Value), StringComparer.OrdinalIgnoreCase),
             FailureCode = progress.FailureCode,
             FailureReason = progress.FailureReason,
             AppVersion = progress.AppVersion
