@@ -107,6 +107,21 @@ public class JobTests
     }
 
     [Test]
+    public async Task SeveralTasksSaveIntoOneFolderWithoutTakingEachOthersNames()
+    {
+        var folder = StubServer.NewFolder();
+        var coordinator = new DownloadCoordinator(StubServer.Http, 4, "1.1.6");
+        var runs = new[] { Ticket("d"), Ticket("d"), Ticket("d") }.Select(ticket =>
+        {
+            StubServer.Admin("/admin/downloads/" + ticket);
+            return coordinator.CreateConcurrentSibling().RunAsync(ticket, folder, default);
+        }).ToList();
+        var results = await Task.WhenAll(runs);
+        Assert.That(results.Select(result => (result.VerifiedSaved, result.PendingRecovery)), Is.All.EqualTo((4, 0)));
+        Assert.That(Directory.GetFiles(folder), Has.Length.EqualTo(12));
+    }
+
+    [Test]
     public async Task UnwritableImageIsLeftPendingAndARetrySavesOnlyTheRest()
     {
         var ticket = Ticket("d");

@@ -111,13 +111,20 @@ public sealed class DownloadCoordinator(HttpClient http, int maxConnections, str
         catch (DeliveryFailureException error) { return error.Failure; }
         if (fetched is null) return new DeliveryFailure { Kind = DeliveryFailureKind.RemoteUnavailable, Message = "远端图片已过期", Source = asset.Url };
         var (current, bytes) = fetched.Value;
-        string path;
-        lock (gate) path = Path.Combine(folder, FileNames.Unique(FileNames.Sanitize(current.FileName, current.Id, current.ContentType), used));
-        var partial = path + ".part";
+        string path = "", partial = "";
         try
         {
-            File.WriteAllBytes(partial, bytes);
-            File.Move(partial, path);
+            // Another task writing into the same folder may take a name first; the next free one is used.
+            while (true)
+            {
+                lock (gate) path = Path.Combine(folder, FileNames.Unique(FileNames.Sanitize(current.FileName, current.Id, current.ContentType), used));
+                partial = path + ".part";
+                if (File.Exists(path)) continue;
+                try { using var output = new FileStream(partial, FileMode.CreateNew, FileAccess.Write); output.Write(bytes); }
+                catch (IOException) when (File.Exists(partial)) { continue; }
+                try { File.Move(partial, path); break; }
+                catch (IOException) when (File.Exists(path)) { File.Delete(partial); }
+            }
         }
         catch (Exception error) when (error is IOException or UnauthorizedAccessException)
         {
