@@ -6,7 +6,9 @@ Everything it receives is kept in memory and shown by GET /admin/received (and p
 Admin calls (made by hand or by tests) set up what a user would do on the site:
   POST /admin/tickets/{t}          a folder, installation, classify-folder or pairing ticket
   POST /admin/downloads/{t}        a download task from the images in --images; JSON body options:
-                                   {"generating": polls, "failed": n, "expired": n, "pageSize": n}
+                                   {"generating": n, "failed": n, "gone": n, "expired": n, "broken": n, "pageSize": n}
+                                   (gone: 410 everywhere; expired: 410 until refreshUrl renews it;
+                                   broken: the main address answers 503, fallbackUrl works)
   POST /admin/assign/{t}           hands download ticket t to the next device claim
   POST /admin/revoke               revokes every paired device
   POST /admin/classify/{t}         a classification job; body {"source": pickTicket, "output":
@@ -78,11 +80,15 @@ class Handler(BaseHTTPRequestHandler):
         m = re.fullmatch(r"/api/v1/downloads/([^/]+)/manifest", path)
         if m:
             return self.manifest(m.group(1), query.get("cursor"))
-        m = re.fullmatch(r"/files/([^/]+)/([^/]+?)(/refresh)?", path)
+        m = re.fullmatch(r"/files/([^/]+)/([^/]+?)(/refresh|/fallback|/renewed)?", path)
         if m and m.group(1) in TASKS:
-            asset = next((a for a in TASKS[m.group(1)]["assets"] if a["id"] == m.group(2)), None)
-            if asset is None or asset["expired"]:
+            asset, via = next((a for a in TASKS[m.group(1)]["assets"] if a["id"] == m.group(2)), None), m.group(3) or ""
+            if asset is None or asset["state"] == "gone" or asset["state"] == "expired" and via in ("", "/fallback"):
                 return self.reply(410, {"error": "expired"})
+            if asset["state"] == "broken" and via == "":
+                return self.reply(503, {"error": "unavailable"})
+            if via == "/refresh":
+                return self.reply(200, describe(m.group(1), asset) | {"url": f"/files/{m.group(1)}/{asset['id']}/renewed"})
             return self.reply(200, open(asset["path"], "rb").read(), asset["contentType"])
         m = re.fullmatch(r"/api/v1/image-classification/helper/jobs/([^/]+)", path)
         if m and m.group(1) in JOBS:
@@ -107,9 +113,7 @@ class Handler(BaseHTTPRequestHandler):
             "succeededCount": len(ready), "failedCount": task["failed"] if done else 0, "createdAt": "2026-12-24T00:00:00Z",
             "pollAfterMs": None if done else 300, "nextCursor": str(nxt) if nxt < len(ready) else None,
             "isTerminalSnapshot": done,
-            "assets": [{"id": a["id"], "fileName": a["fileName"], "contentType": a["contentType"], "byteSize": a["byteSize"],
-                        "url": f"/files/{ticket}/{a['id']}", "contentSha256": a["sha256"], "hashStatus": "AVAILABLE",
-                        "refreshUrl": f"/files/{ticket}/{a['id']}/refresh"} for a in page]})
+            "assets": [describe(ticket, a) for a in page]})
 
     def do_PUT(self):
         body = self.body()
@@ -178,16 +182,24 @@ class Handler(BaseHTTPRequestHandler):
         return self.reply(404, {"error": "not found"})
 
 
+def describe(ticket, a):
+    return {"id": a["id"], "fileName": a["fileName"], "contentType": a["contentType"], "byteSize": a["byteSize"],
+            "url": f"/files/{ticket}/{a['id']}", "fallbackUrl": f"/files/{ticket}/{a['id']}/fallback",
+            "contentSha256": a["sha256"], "hashStatus": "AVAILABLE", "refreshUrl": f"/files/{ticket}/{a['id']}/refresh"}
+
+
 def make_task(ticket, options):
     files = sorted(f for f in os.listdir(ARGS.images) if os.path.splitext(f)[1].lower() in TYPES) if ARGS.images else []
-    generating, expired = int(options.get("generating", 0)), int(options.get("expired", 0))
+    generating = int(options.get("generating", 0))
+    # The first images are gone, then expired, then broken, in that order; the rest download as they are.
+    states = [s for s in ("gone", "expired", "broken") for _ in range(int(options.get(s, 0)))]
     assets = []
     for i, name in enumerate(files):
         path = os.path.join(ARGS.images, name)
         data = open(path, "rb").read()
         assets.append({"id": f"a{i:03d}", "fileName": name, "path": path, "contentType": TYPES[os.path.splitext(name)[1].lower()],
                        "byteSize": len(data), "sha256": hashlib.sha256(data).hexdigest(),
-                       "generating": i >= len(files) - generating, "expired": i < expired})
+                       "generating": i >= len(files) - generating, "state": states[i] if i < len(states) else "ok"})
     TASKS[ticket] = {"id": "task-" + ticket, "assets": assets, "polls": 0, "generatingPolls": 2 if generating else 0,
                      "failed": int(options.get("failed", 0)), "pageSize": int(options.get("pageSize", 2))}
     return {"id": TASKS[ticket]["id"], "assets": len(assets)}

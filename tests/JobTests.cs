@@ -89,10 +89,10 @@ public class JobTests
     }
 
     [Test]
-    public async Task DownloadSavesGeneratedImagesAndCountsFailedAndExpiredOnes()
+    public async Task DownloadSavesGeneratedImagesThroughFallbackAndRefreshAndCountsFailedAndGoneOnes()
     {
         var ticket = Ticket("d");
-        StubServer.Admin("/admin/downloads/" + ticket, "{\"generating\":1,\"failed\":1,\"expired\":1}");
+        StubServer.Admin("/admin/downloads/" + ticket, "{\"generating\":1,\"failed\":1,\"gone\":1,\"expired\":1,\"broken\":1}");
         var folder = StubServer.NewFolder();
         var coordinator = new DownloadCoordinator(StubServer.Http, 4, "1.1.6");
         var first = new TaskCompletionSource<bool>();

@@ -151,14 +151,23 @@ public sealed class DownloadCoordinator(HttpClient http, int maxConnections, str
     /// <summary>Returns null when the image stays gone at every address the manifest gives.</summary>
     async Task<(DownloadAsset, byte[])?> FetchAssetAsync(DownloadAsset asset, CancellationToken cancellationToken)
     {
+        DeliveryFailure? failed = null;
         foreach (var url in new[] { asset.Url, asset.FallbackUrl })
         {
             if (string.IsNullOrWhiteSpace(url)) continue;
-            using var response = await GetAsync(url!, cancellationToken);
-            if (response.IsSuccessStatusCode) return (asset, await response.Content.ReadAsByteArrayAsync());
-            if (!IsGone(response.StatusCode))
-                throw new DeliveryFailureException(new DeliveryFailure { Kind = DeliveryFailureKind.RemoteFailed, HttpStatus = (int)response.StatusCode, Message = response.ReasonPhrase ?? "", Source = url });
+            try
+            {
+                using var response = await GetAsync(url!, cancellationToken);
+                if (response.IsSuccessStatusCode) return (asset, await response.Content.ReadAsByteArrayAsync());
+                if (!IsGone(response.StatusCode))
+                    failed ??= new DeliveryFailure { Kind = DeliveryFailureKind.RemoteFailed, HttpStatus = (int)response.StatusCode, Message = response.ReasonPhrase ?? "", Source = url };
+            }
+            catch (Exception error) when (error is HttpRequestException or TimeoutException or IOException && !cancellationToken.IsCancellationRequested)
+            {
+                failed ??= new DeliveryFailure { Kind = DeliveryFailureKind.RemoteFailed, Message = error.Message, Source = url };
+            }
         }
+        if (failed is not null) throw new DeliveryFailureException(failed);
         if (string.IsNullOrWhiteSpace(asset.RefreshUrl)) return null;
         using var refreshed = await GetAsync(asset.RefreshUrl!, cancellationToken);
         if (!refreshed.IsSuccessStatusCode) return null;
