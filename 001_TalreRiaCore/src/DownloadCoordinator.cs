@@ -121,7 +121,7 @@ public sealed class DownloadCoordinator(HttpClient http, int maxConnections, str
                 partial = path + ".part";
                 if (File.Exists(path)) continue;
                 try { using var output = new FileStream(partial, FileMode.CreateNew, FileAccess.Write); output.Write(bytes); }
-                catch (IOException) when (File.Exists(partial)) { continue; }
+                catch (IOException) when (File.Exists(partial) || File.Exists(path)) { continue; }
                 try { File.Move(partial, path); break; }
                 catch (IOException) when (File.Exists(path)) { File.Delete(partial); }
             }
