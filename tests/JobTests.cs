@@ -180,6 +180,14 @@ public class JobTests
         reports.Clear();
         await coordinator.RunAsync(job, Key, new Collect(reports), default);
         Assert.That(reports.Last().Skipped, Is.EqualTo(3));
+        // A final state whose flush is cancelled or finds the sidecar locked stays for the next flush.
+        var held = "held-" + job;
+        ClassificationTerminalSync.Save(held, job, reports.Last() with { Revision = 999 });
+        Assert.CatchAsync<OperationCanceledException>(() => ClassificationTerminalSync.FlushAsync(StubServer.Http, StubServer.Origin, held, new CancellationToken(true)));
+        using (File.Open(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TalreRia", "classify-pending", held + ".json"), FileMode.Open, FileAccess.Read, FileShare.None))
+            await ClassificationTerminalSync.FlushAsync(StubServer.Http, StubServer.Origin, held, default);
+        await ClassificationTerminalSync.FlushAsync(StubServer.Http, StubServer.Origin, held, default);
+        Assert.That(ReceivedFor(job).GetProperty("body").GetProperty("revision").GetInt32(), Is.EqualTo(999));
     }
 
     [Test]
@@ -200,5 +208,14 @@ public class JobTests
         Assert.That(new FileInfo(setup!).Length, Is.GreaterThanOrEqualTo(1_000_000));
         SilentSelfUpdate.DiscardInstaller(setup!);
         Assert.That(SilentSelfUpdate.TryDownloadResidentInstaller("9.9.9", StubServer.Http, default), Is.Null);
+        // A start with a link gets the newer installer, runs no update for one that lacks this
+        // program's signature, and goes on with the link.
+        var scripts = Path.Combine(Path.GetTempPath(), "talreria-update");
+        var before = Directory.GetFiles(scripts, "*.cmd").Length;
+        var ticket = Ticket("i");
+        StubServer.Admin("/admin/tickets/" + ticket);
+        Process.Start(new ProcessStartInfo("mono", $"{Path.Combine(TestContext.CurrentContext.TestDirectory, "TalreRia.exe")} \"talreria://install?ticket={ticket}&key={Key}\"") { UseShellExecute = false })!.WaitForExit(60000);
+        Assert.That(ReceivedFor(ticket).GetProperty("body").GetProperty("status").GetString(), Is.EqualTo("COMPLETED"));
+        Assert.That(Directory.GetFiles(scripts, "*.cmd"), Has.Length.EqualTo(before));
     }
 }

@@ -32,6 +32,8 @@ public class RuleTests
         Assert.That(ImageIntegrity.IsComplete(new MemoryStream(cut), cut.Length, contentType), Is.False);
         Assert.That(LocalFileProbe.Verify(path, bytes.Length, contentType, new string('0', 64)), Is.EqualTo(LocalFileOutcome.HashMismatch));
         Assert.That(LocalFileProbe.Verify(path, bytes.Length + 1, contentType, null), Is.EqualTo(LocalFileOutcome.SizeMismatch));
+        using (File.Open(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            Assert.That(LocalFileProbe.Verify(path, bytes.Length, contentType, null, TimeSpan.Zero), Is.EqualTo(LocalFileOutcome.Locked));
     }
 
     [Test]

@@ -106,11 +106,12 @@ public static class LocalFileProbe
             {
                 Thread.Sleep(lockRetryDelay ?? TimeSpan.FromMilliseconds(200));
             }
-            catch (IOException)
+            catch (IOException error)
             {
                 // A second IO failure, or a first one on a file that has vanished, is reported by
-                // whether the file still exists.
-                return File.Exists(path) ? LocalFileOutcome.AccessDenied : LocalFileOutcome.Missing;
+                // whether the file still exists and, if it does, whether another process holds it.
+                return !File.Exists(path) ? LocalFileOutcome.Missing
+                    : IsSharingViolation(error, path) ? LocalFileOutcome.Locked : LocalFileOutcome.AccessDenied;
             }
         }
     }

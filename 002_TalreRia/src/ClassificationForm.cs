@@ -129,7 +129,8 @@ public sealed class ClassificationForm : Form
             apiBase,
             appVersion);
         // Progress reports can still arrive after the form is gone, so the IsDisposed check skips
-        // them instead of calling BeginInvoke on a disposed form.
+        // them instead of calling Invoke on a disposed form. Invoke applies a report before the
+        // pass's own end, so the final texts set below are never overwritten by a stale report.
         var progress = new Progress<TalreRia.Core.Classification.ClassificationProgress>(update =>
         {
             if (IsDisposed)
@@ -137,7 +138,7 @@ public sealed class ClassificationForm : Form
                 return;
             }
 
-            BeginInvoke(() =>
+            Invoke(() =>
             {
                 // A status code not in this list falls back to the generic title.
                 _headline.Text = update.Status switch

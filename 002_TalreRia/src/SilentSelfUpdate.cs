@@ -1,5 +1,7 @@
 using System.Diagnostics;
 using System.Net.Http;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
 using System.Windows.Forms;
@@ -185,6 +187,7 @@ internal static class SilentSelfUpdate
 
         if (written < 1_000_000)
         {
+            output.Dispose();
             TryDelete(setupPath);
             return null;
         }
@@ -195,7 +198,7 @@ internal static class SilentSelfUpdate
     private static bool LaunchUpdaterScript(string setupPath, string? protocolUrl)
     {
         string? current = Environment.ProcessPath;
-        if (string.IsNullOrWhiteSpace(current) || !File.Exists(current))
+        if (string.IsNullOrWhiteSpace(current) || !File.Exists(current) || !IsSignedLikeThisProgram(setupPath, current))
         {
             return false;
         }
@@ -205,6 +208,8 @@ internal static class SilentSelfUpdate
 
         StringBuilder builder = new();
         builder.AppendLine("@echo off");
+        // cmd reads the lines after this one as UTF-8, so paths keep every character.
+        builder.AppendLine("chcp 65001 >NUL");
         builder.AppendLine("setlocal");
         builder.AppendLine($"set \"PID={Environment.ProcessId}\"");
         builder.AppendLine($"set \"SETUP={EscapeCmd(setupPath)}\"");
@@ -226,7 +231,7 @@ internal static class SilentSelfUpdate
         builder.AppendLine("del \"%SETUP%\" >NUL 2>&1");
         builder.AppendLine($"del \"{EscapeCmd(script)}\" >NUL 2>&1");
 
-        File.WriteAllText(script, builder.ToString(), Encoding.ASCII);
+        File.WriteAllText(script, builder.ToString(), new UTF8Encoding(false));
         Process.Start(new ProcessStartInfo
         {
             FileName = script,
@@ -235,6 +240,75 @@ internal static class SilentSelfUpdate
             CreateNoWindow = true
         });
         return true;
+    }
+
+    /// <summary>
+    /// The installer is run only when Windows trusts its Authenticode signature and that signature
+    /// names the same publisher as this program's own. An unsigned file, either side, or a check
+    /// that can't run here counts as untrusted.
+    /// </summary>
+    private static bool IsSignedLikeThisProgram(string setupPath, string current)
+    {
+        int size = Marshal.SizeOf<WinTrustFileInfo>();
+        IntPtr file = Marshal.AllocHGlobal(size);
+        try
+        {
+            Marshal.StructureToPtr(new WinTrustFileInfo { Size = size, FilePath = setupPath }, file, false);
+            // No UI (2), no revocation check (0), a file (1) as the subject.
+            WinTrustData data = new() { Size = Marshal.SizeOf<WinTrustData>(), UiChoice = 2, UnionChoice = 1, FileInfo = file };
+            try
+            {
+                return WinVerifyTrust(IntPtr.Zero, GenericVerifyV2, ref data) == 0
+                    && X509Certificate.CreateFromSignedFile(setupPath).Subject == X509Certificate.CreateFromSignedFile(current).Subject;
+            }
+            finally
+            {
+                Marshal.DestroyStructure<WinTrustFileInfo>(file);
+            }
+        }
+        catch
+        {
+            return false;
+        }
+        finally
+        {
+            Marshal.FreeHGlobal(file);
+        }
+    }
+
+    /// <summary>WINTRUST_ACTION_GENERIC_VERIFY_V2: Authenticode policy.</summary>
+    private static readonly Guid GenericVerifyV2 = new("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+
+    [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+    private static extern int WinVerifyTrust(IntPtr window, [MarshalAs(UnmanagedType.LPStruct)] Guid action, ref WinTrustData data);
+
+    /// <summary>Win32 WINTRUST_FILE_INFO.</summary>
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    private struct WinTrustFileInfo
+    {
+        public int Size;
+        public string FilePath;
+        public IntPtr File;
+        public IntPtr KnownSubject;
+    }
+
+    /// <summary>Win32 WINTRUST_DATA, field for field.</summary>
+    [StructLayout(LayoutKind.Sequential)]
+    private struct WinTrustData
+    {
+        public int Size;
+        public IntPtr PolicyCallbackData;
+        public IntPtr SipClientData;
+        public int UiChoice;
+        public int RevocationChecks;
+        public int UnionChoice;
+        public IntPtr FileInfo;
+        public int StateAction;
+        public IntPtr StateData;
+        public IntPtr UrlReference;
+        public int ProviderFlags;
+        public int UiContext;
+        public IntPtr SignatureSettings;
     }
 
     private static Form CreateProgressForm(string message)

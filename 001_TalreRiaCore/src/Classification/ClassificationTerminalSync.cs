@@ -2,8 +2,9 @@
  * Stores a job's final progress as a JSON sidecar file and later PUTs it to the backend's progress
  * endpoint for the job's ticket. Save overwrites the sidecar with a copy of the snapshot;
  * FlushAsync reads it back, sends it up to five times, and deletes it on the first success status.
- * A sidecar that cannot be read or has no ticket is deleted without sending, and one that still
- * fails after every attempt stays on disk for a later FlushAsync call.
+ * A sidecar that cannot be parsed or has no ticket is deleted without sending; one that is locked,
+ * whose read is cancelled, or that still fails after every attempt stays on disk for a later
+ * FlushAsync call.
  */
 using System.Net.Http.Json;
 using System.Text.Json;
@@ -69,13 +70,15 @@ public static class ClassificationTerminalSync
         var path = PathFor(jobId);
         if (!File.Exists(path)) return;
         PendingTerminal? pending;
-        // Any failure while reading or parsing the sidecar, including cancellation during the
-        // read, deletes it instead of retrying.
+        // A cancelled read propagates and a locked sidecar is left for a later call; any other
+        // failure while reading or parsing it deletes it instead of retrying.
         try
         {
             pending = JsonSerializer.Deserialize<PendingTerminal>(
                 await File.ReadAllTextAsync(path, cancellationToken), JsonOptions);
         }
+        catch (OperationCanceledException) { throw; }
+        catch (IOException) { return; }
         catch { Clear(jobId); return; }
         if (pending == null || string.IsNullOrWhiteSpace(pending.Ticket)) { Clear(jobId); return; }
         // Exceptions on successive attempts wait 1, 2, 4, 8 and 16 seconds (1 << attempt), about

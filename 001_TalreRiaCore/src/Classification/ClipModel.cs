@@ -17,7 +17,7 @@ public sealed class ClipModel : IDisposable {
     /// than one thread.
     /// </summary>
     public ClipModel(string visionPath, string textPath) {
-        var opts = new SessionOptions {
+        using var opts = new SessionOptions {
             IntraOpNumThreads = Math.Max(1, Environment.ProcessorCount / 2),
             GraphOptimizationLevel = GraphOptimizationLevel.ORT_ENABLE_ALL,
         };
