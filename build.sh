@@ -5,7 +5,7 @@ cd "$(dirname "$0")"
 dotnet build TalreRia.slnx -c Release -v q -nologo
 case "$(uname -m)" in aarch64|arm64) rid=linux-arm64 ;; *) rid=linux-x64 ;; esac
 packages="${NUGET_PACKAGES:-$HOME/.nuget/packages}"
-for out in 002_TalreRia/bin/Release/net48 tests/bin/Release/net48; do
+for out in TalreRia/bin/Release/net48 tests/bin/Release/net48; do
   cp "$packages/microsoft.ml.onnxruntime/1.20.1/runtimes/$rid/native/libonnxruntime.so" "$out/"
   cp "$packages/skiasharp.nativeassets.linux/2.88.9/runtimes/$rid/native/libSkiaSharp.so" "$out/"
   gcc -shared -fPIC -o "$out/libuser32.so" stubs/user32.c
