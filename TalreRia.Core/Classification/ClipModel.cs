@@ -40,13 +40,13 @@ public sealed class ClipModel : IDisposable {
         // through EncodeImage.
         if (batch.Count == 0) return Array.Empty<float>();
         if (batch.Count == 1) return EncodeImage(batch[0]);
-        var flat = new float[batch.Count * 3 * 224 * 224];
+        var flat = new float[batch.Count * 3 * ClipPreprocessor.Size * ClipPreprocessor.Size];
         for (int i = 0; i < batch.Count; i++) {
             // Each image is placed at i times its own length, which matches the [N,3,224,224]
             // shape when every array has 3*224*224 values.
             Array.Copy(batch[i], 0, flat, i * batch[i].Length, batch[i].Length);
         }
-        var t = new DenseTensor<float>(flat, [batch.Count, 3, 224, 224]);
+        var t = new DenseTensor<float>(flat, [batch.Count, 3, ClipPreprocessor.Size, ClipPreprocessor.Size]);
         var inputName = _vision.InputMetadata.Keys.First();
         using var results = _vision.Run([NamedOnnxValue.CreateFromTensor(inputName, t)]);
         return results.First().AsEnumerable<float>().ToArray();
