@@ -8,7 +8,6 @@
  */
 using System.Net.Http.Json;
 using System.Text.Json;
-using TalreRia.Core.Classification;
 
 namespace TalreRia.Core.Classification;
 
