@@ -36,7 +36,7 @@ public sealed class ClassificationCoordinator(HttpClient http, string apiBase, s
             var snapshot = Snapshot(status);
             progress.Report(snapshot);
             using var response = await http.PutAsJsonAsync(Url("/api/v1/image-classification/helper/jobs/" + Uri.EscapeDataString(ticket) + "/progress"), snapshot, cancellationToken);
-            if (response.IsSuccessStatusCode && DeviceApiStop(await response.Content.ReadAsStringAsync()) is { } stop)
+            if (response.IsSuccessStatusCode && StopReason(await response.Content.ReadAsStringAsync()) is { } stop)
                 throw new ClassificationStoppedException(stop);
         }
 
@@ -112,7 +112,7 @@ public sealed class ClassificationCoordinator(HttpClient http, string apiBase, s
         }
     }
 
-    static string? DeviceApiStop(string body)
+    static string? StopReason(string body)
     {
         try
         {
