@@ -66,38 +66,35 @@ internal static class Program
         }
 
         string? protocolUrl = startup.ProtocolUrl;
-        PrimaryInstanceBroker? broker;
+        // With no link the process only tries to become resident; with a link it either
+        // becomes primary or passes the link to the running copy. The async calls are blocked
+        // on because Main is synchronous.
+        PrimaryInstanceBrokerResult brokerResult = protocolUrl is null
+            ? PrimaryInstanceBroker.AcquireResidentAsync(AppVersion).GetAwaiter().GetResult()
+            : PrimaryInstanceBroker.AcquireOrForwardAsync(protocolUrl, AppVersion).GetAwaiter().GetResult();
+        // Once the link is forwarded, the running copy handles it, and this process may only
+        // try a silent update before exiting.
+        if (brokerResult.Status == PrimaryInstanceBrokerStatus.Forwarded)
         {
-            // With no link the process only tries to become resident; with a link it either
-            // becomes primary or passes the link to the running copy. The async calls are blocked
-            // on because Main is synchronous.
-            PrimaryInstanceBrokerResult brokerResult = protocolUrl is null
-                ? PrimaryInstanceBroker.AcquireResidentAsync(AppVersion).GetAwaiter().GetResult()
-                : PrimaryInstanceBroker.AcquireOrForwardAsync(protocolUrl, AppVersion).GetAwaiter().GetResult();
-            // Once the link is forwarded, the running copy handles it, and this process may only
-            // try a silent update before exiting.
-            if (brokerResult.Status == PrimaryInstanceBrokerStatus.Forwarded)
+            if (protocolUrl is not null && StartupArgumentsParser.ShouldAttemptSilentUpdate(startup, initialRequest))
             {
-                if (protocolUrl is not null && StartupArgumentsParser.ShouldAttemptSilentUpdate(startup, initialRequest))
-                {
-                    TrySilentUpdate(protocolUrl);
-                }
-                return;
+                TrySilentUpdate(protocolUrl);
             }
-            // Any status other than Primary, or a missing broker, means this process neither owns
-            // the session nor forwarded the link, so it shows a warning and exits.
-            if (brokerResult.Status != PrimaryInstanceBrokerStatus.Primary || brokerResult.Broker is null)
-            {
-                _ = MessageBox.Show(
-                    "无法连接已运行的极速下载助手，请关闭所有助手窗口后重试。",
-                    "云图极速下载助手",
-                    MessageBoxButtons.OK,
-                    MessageBoxIcon.Warning);
-                return;
-            }
-
-            broker = brokerResult.Broker;
+            return;
         }
+        // Any status other than Primary, or a missing broker, means this process neither owns
+        // the session nor forwarded the link, so it shows a warning and exits.
+        if (brokerResult.Status != PrimaryInstanceBrokerStatus.Primary || brokerResult.Broker is null)
+        {
+            _ = MessageBox.Show(
+                "无法连接已运行的极速下载助手，请关闭所有助手窗口后重试。",
+                "云图极速下载助手",
+                MessageBoxButtons.OK,
+                MessageBoxIcon.Warning);
+            return;
+        }
+
+        PrimaryInstanceBroker broker = brokerResult.Broker;
 
         try
         {
@@ -168,35 +165,35 @@ internal static class Program
                 settings,
                 StartupArgumentsParser.ShouldStartInTray(startup, residentInitialRequest));
 
-        // DeviceClaimService shares the client, form and settings; pairing and input changes on
-        // the form are routed to it, and it is disposed both when the form closes and after Run
-        // returns.
-        DeviceClaimService claim = new(httpClient, activeForm, settings, AppVersion);
-        activeForm.BindPairing(claim.PairAsync);
-        activeForm.InputsChanged += claim.NotifyChanged;
-        activeForm.FormClosed += (_, _) => claim.Dispose();
-        // Work starts only once the form is shown: the claim service starts, the first request is
-        // dispatched, and then requests queued by the broker callback are drained in arrival
-        // order. Any exception is shown in a message box rather than ending the process.
-        activeForm.Shown += async (_, _) =>
-        {
-            try
+            // DeviceClaimService shares the client, form and settings; pairing and input changes on
+            // the form are routed to it, and it is disposed both when the form closes and after Run
+            // returns.
+            DeviceClaimService claim = new(httpClient, activeForm, settings, AppVersion);
+            activeForm.BindPairing(claim.PairAsync);
+            activeForm.InputsChanged += claim.NotifyChanged;
+            activeForm.FormClosed += (_, _) => claim.Dispose();
+            // Work starts only once the form is shown: the claim service starts, the first request
+            // is dispatched, and then requests queued by the broker callback are drained in arrival
+            // order. Any exception is shown in a message box rather than ending the process.
+            activeForm.Shown += async (_, _) =>
             {
-                claim.Start();
-                if (residentInitialRequest is not null)
+                try
                 {
-                    await activeForm.DispatchLaunchRequestAsync(residentInitialRequest);
+                    claim.Start();
+                    if (residentInitialRequest is not null)
+                    {
+                        await activeForm.DispatchLaunchRequestAsync(residentInitialRequest);
+                    }
+                    while (pendingRequests.TryDequeue(out LaunchRequest? pending))
+                    {
+                        await activeForm.DispatchLaunchRequestAsync(pending);
+                    }
                 }
-                while (pendingRequests.TryDequeue(out LaunchRequest? pending))
+                catch (Exception exception)
                 {
-                    await activeForm.DispatchLaunchRequestAsync(pending);
+                    _ = MessageBox.Show(activeForm, "助手启动失败：" + exception.Message, "云图极速下载助手", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
-            }
-            catch (Exception exception)
-            {
-                _ = MessageBox.Show(activeForm, "助手启动失败：" + exception.Message, "云图极速下载助手", MessageBoxButtons.OK, MessageBoxIcon.Error);
-            }
-        };
+            };
             Application.Run(activeForm);
             claim.Dispose();
         }
@@ -301,7 +298,7 @@ internal static class Program
         if (existing is not null && !existing.IsDisposed)
         {
             _ = MessageBox.Show(owner, "已有图片分类任务在进行，请先完成或停止当前任务。", "云图极速下载助手", MessageBoxButtons.OK, MessageBoxIcon.Information);
-            try { _activeClassifyForm!.Activate(); } catch { }
+            try { existing.Activate(); } catch { }
             return;
         }
         ClassificationForm form = new(httpClient, ProductionOrigin, AppVersion, request.Ticket, request.EncryptionKey);
@@ -529,7 +526,7 @@ internal static class Program
     {
         try
         {
-            string url = "https://site.example/#downloader-installed=1&downloader-version=1.1.6";
+            string url = "https://site.example/#downloader-installed=1&downloader-version=" + AppVersion;
             if (!string.IsNullOrWhiteSpace(folder))
             {
                 url += "&downloader-folder=" + Uri.EscapeDataString(folder);
@@ -547,7 +544,7 @@ internal static class Program
         // version when the server does not offer it. Connect attempts stop after 15 seconds
         // regardless of the overall timeout. Pooled connections are replaced after ten minutes,
         // which also lets DNS changes take effect in long-running use.
-        HttpClient httpClient = new(new SocketsHttpHandler
+        return new HttpClient(new SocketsHttpHandler
         {
             ConnectTimeout = TimeSpan.FromSeconds(15),
             EnableMultipleHttp2Connections = true,
@@ -561,6 +558,5 @@ internal static class Program
             DefaultRequestVersion = System.Net.HttpVersion.Version20,
             DefaultVersionPolicy = HttpVersionPolicy.RequestVersionOrLower,
         };
-        return httpClient;
     }
 }
