@@ -860,9 +860,9 @@ public sealed class MainForm : Form, IDownloadTicketSink
                 {
                     return;
                 }
-                var foregroundTask = new string(progress.TaskId.Where(char.IsLetterOrDigit).Take(8).ToArray());
+                var taskLabel = new string(progress.TaskId.Where(char.IsLetterOrDigit).Take(8).ToArray());
                 _backgroundProgress[ticket] =
-                    $"任务 {foregroundTask}：已保存 {progress.Saved} 张，生成中 {progress.Generating} 张";
+                    $"任务 {taskLabel}：已保存 {progress.Saved} 张，生成中 {progress.Generating} 张";
                 RefreshBackgroundProgress();
             };
             // The task is stored after it is created. The Task.Yield at the start of
@@ -928,9 +928,6 @@ public sealed class MainForm : Form, IDownloadTicketSink
             if (!IsDisposed && !_allowExit)
             {
                 RefreshBackgroundProgress();
-            }
-            if (!IsDisposed && !_allowExit)
-            {
                 PumpDownloadQueue();
             }
         }
@@ -1041,16 +1038,9 @@ public sealed class MainForm : Form, IDownloadTicketSink
         catch (TaskAlreadyDownloadingException busyTask)
         {
             _stickyStatus = true;
-            if (ExistingWindowActivator.TryActivate(busyTask.TaskId))
-            {
-                _headline.Text = "该任务正在下载";
-                _status.Text = "请回到已经打开的极速助手窗口查看进度";
-            }
-            else
-            {
-                _headline.Text = "该任务正在下载";
-                _status.Text = "请回到已经打开的极速助手窗口查看进度";
-            }
+            ExistingWindowActivator.TryActivate(busyTask.TaskId);
+            _headline.Text = "该任务正在下载";
+            _status.Text = "请回到已经打开的极速助手窗口查看进度";
             _counts.Text = "系统已阻止重复窗口同时写入同一批图片";
             _progress.IsActive = false;
             _progress.Value = 0;
@@ -1153,7 +1143,7 @@ public sealed class MainForm : Form, IDownloadTicketSink
         _status.Text = $"{message} · 已完成 {percent}%";
         // Outside the Downloading phase this is the pending-save count: a total of 10 with 8 saved
         // gives 2, and it never goes below 0.
-        var generatingNow = Math.Max(0, progress.Total - progress.Saved);
+        var pendingSaves = Math.Max(0, progress.Total - progress.Saved);
         _counts.Text = progress.Phase == DeliveryPhase.Downloading
             ? FormatCountsLine(
                 $"总计 {progress.Total} 张 · 生成中 {generating} 张 · 下载中 {downloading} 张",
@@ -1164,7 +1154,7 @@ public sealed class MainForm : Form, IDownloadTicketSink
                     $"远端已过期、无法恢复 {progress.UnavailableRemote} 张 · 生成失败 {progress.GenerationFailed} 张")
                 : FormatCountsLine(
                     $"生成成功 {progress.GeneratedSucceeded} 张 · 本地已验证 {progress.Saved} 张",
-                    $"保存待恢复 {generatingNow} 张 · 生成失败 {progress.GenerationFailed} 张");
+                    $"保存待恢复 {pendingSaves} 张 · 生成失败 {progress.GenerationFailed} 张");
         FitWindowToContent();
     }
 
